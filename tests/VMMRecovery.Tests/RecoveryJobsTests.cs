@@ -112,15 +112,18 @@ namespace VMMRecovery.Tests
         [Fact]
         public void ManualRecoveryReassociatesWithThePickedInstance()
         {
-            var original = new VirtualMachine("vm01", "host01", this.id, this.vmId);
-            var current = this.ListOne<VirtualMachine>(RecoveryObjectType.VirtualMachine, StoredProcedures.VM.GetVMInstances,
-                "vm01", "host02", this.vmId.ToString(), this.id.ToString());
+            var currentId = Guid.NewGuid();
+            VMMStateRecoveryEnvironment.CurRecoveryView = RecoveryObjectType.VirtualMachine;
+            this.server.SetRows(StoredProcedures.VM.GetVMInstances,
+                new[] { "vm01", "host01", this.id.ToString(), this.vmId.ToString() },
+                new[] { "vm01", "host02", currentId.ToString(), this.vmId.ToString() });
+            var vms = VMMStateRecoveryEnvironment.GetRecoveryObjects();
 
-            original.ReassociateByCurrentInstance(current.ID);
+            ((VirtualMachine)vms[0]).ReassociateByCurrentInstance(vms[1].ID);
 
             var call = Assert.Single(this.CallsAfterListing());
             Assert.Equal(StoredProcedures.VM.ReAssociateVMInstanceByCurrentInstnace, call.Procedure);
-            Assert.Equal(new Dictionary<string, object> { ["@OriginalVMInstanceId"] = this.id, ["@CurrentVMInstanceId"] = this.vmId }, call.Parameters);
+            Assert.Equal(new Dictionary<string, object> { ["@OriginalVMInstanceId"] = this.id, ["@CurrentVMInstanceId"] = currentId }, call.Parameters);
         }
 
         [Fact]
