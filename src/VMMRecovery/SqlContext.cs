@@ -23,7 +23,7 @@ namespace VMMStateRecoveryAdmin
 
         #region Methods
 
-        public void ExcecuteNonQuery(CommandType commandType, String commandText, List<SqlParameter> parameters)
+        public void ExecuteNonQuery(CommandType commandType, String commandText, List<SqlParameter> parameters)
         {
             try
             {

@@ -40,7 +40,7 @@ namespace VMMStateRecoveryAdmin
         {
             public const string GetVMInstances = "GetVMInstances";
             public const string ReAssociateVMInstance = "ReAssociateVMInstance";
-            public const string ReAssociateVMInstanceByCurrentInstnace = "ReAssociateVMInstanceByCurrentInstnace";
+            public const string ReAssociateVMInstanceByCurrentInstance = "ReAssociateVMInstanceByCurrentInstance";
             public const string DeleteVMInstance = "DeleteVMInstance";
         }
         #endregion

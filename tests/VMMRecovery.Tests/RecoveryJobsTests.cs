@@ -122,7 +122,7 @@ namespace VMMRecovery.Tests
             ((VirtualMachine)vms[0]).ReassociateByCurrentInstance(vms[1].ID);
 
             var call = Assert.Single(this.CallsAfterListing());
-            Assert.Equal(StoredProcedures.VM.ReAssociateVMInstanceByCurrentInstnace, call.Procedure);
+            Assert.Equal(StoredProcedures.VM.ReAssociateVMInstanceByCurrentInstance, call.Procedure);
             Assert.Equal(new Dictionary<string, object> { ["@OriginalVMInstanceId"] = this.id, ["@CurrentVMInstanceId"] = currentId }, call.Parameters);
         }
 
@@ -136,13 +136,13 @@ namespace VMMRecovery.Tests
 
             Assert.Null(VMMStateRecoveryEnvironment.SqlContext.ExecuteReader(CommandType.StoredProcedure, StoredProcedures.VM.GetVMInstances, noParameters));
             Assert.Empty(VMMStateRecoveryEnvironment.GetRecoveryObjects());
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Cluster.ResetClusterInstanceState, noParameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Cluster.ResetClusterInstanceState, noParameters);
             Assert.Equal(3, this.log.Count(line => line.Contains("[Error]")));
 
             this.server.SetError(StoredProcedures.VM.GetVMInstances, 50000);
             this.server.SetError(StoredProcedures.Cluster.ResetClusterInstanceState, 547);
             Assert.Equal(50000, Assert.Throws<SqlException>(() => VMMStateRecoveryEnvironment.GetRecoveryObjects()).Number);
-            Assert.Throws<SqlException>(() => VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Cluster.ResetClusterInstanceState, noParameters));
+            Assert.Throws<SqlException>(() => VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Cluster.ResetClusterInstanceState, noParameters));
         }
     }
 }

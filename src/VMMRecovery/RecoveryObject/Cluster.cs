@@ -33,7 +33,7 @@ namespace VMMStateRecoveryAdmin
         public void Reset()
         {
             var parameters = new List<SqlParameter>() { new SqlParameter("@ClusterId", this.ID) };
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Cluster.ResetClusterInstanceState, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Cluster.ResetClusterInstanceState, parameters);
         }
 
         #endregion

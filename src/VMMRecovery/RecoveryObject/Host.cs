@@ -33,7 +33,7 @@ namespace VMMStateRecoveryAdmin
         public void Reset()
         {
             var parameters = new List<SqlParameter>() { new SqlParameter("@HostId", this.ID) };
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Host.ResetHostInstanceState, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Host.ResetHostInstanceState, parameters);
         }
 
         #endregion

@@ -24,7 +24,7 @@ namespace VMMStateRecoveryAdmin
         {
             var parameters = new List<SqlParameter>() { 
                 new SqlParameter("@OriginalServiceId", this.ID)};
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Service.ReAssociateServiceInstance, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Service.ReAssociateServiceInstance, parameters);
         }
 
         public void RemoveFromDatabase()
@@ -32,21 +32,21 @@ namespace VMMStateRecoveryAdmin
             var parameters = new List<SqlParameter>() { 
                 new SqlParameter("@ServiceId", this.ID)};
 
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Service.DeleteServiceInstance, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Service.DeleteServiceInstance, parameters);
         }
 
         public void Reset()
         {
             var parameters = new List<SqlParameter>() { 
                 new SqlParameter("@ServiceId", this.ID)};
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Service.ResetServiceInstanceState, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Service.ResetServiceInstanceState, parameters);
         }
 
         public void RemoveFromBackupTable()
         {
             var parameters = new List<SqlParameter>() { 
                 new SqlParameter("@OriginalVMInstanceId", this.ID)};
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Backup.RemoveFromBackupTable, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Backup.RemoveFromBackupTable, parameters);
         }
 
         #endregion

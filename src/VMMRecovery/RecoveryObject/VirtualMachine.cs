@@ -27,7 +27,7 @@ namespace VMMStateRecoveryAdmin
         {
             var parameters = new List<SqlParameter>() { 
                 new SqlParameter("@OriginalVMInstanceId", this.ID)};
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.VM.ReAssociateVMInstance, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.VM.ReAssociateVMInstance, parameters);
         }
 
         public void ReassociateByCurrentInstance(Guid currentInstance)
@@ -35,7 +35,7 @@ namespace VMMStateRecoveryAdmin
             var parameters = new List<SqlParameter>() { 
                 new SqlParameter("@OriginalVMInstanceId", this.ID),
                 new SqlParameter("@CurrentVMInstanceId", currentInstance)};
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.VM.ReAssociateVMInstanceByCurrentInstnace, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.VM.ReAssociateVMInstanceByCurrentInstance, parameters);
         }
 
         public void RemoveFromDatabase()
@@ -45,7 +45,7 @@ namespace VMMStateRecoveryAdmin
                 new SqlParameter("@VMInstanceId", this.ID),
                 new SqlParameter("@AssociateAsService", associateAsService)};
 
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.VM.DeleteVMInstance,
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.VM.DeleteVMInstance,
                 parameters
                 );
         }
@@ -54,7 +54,7 @@ namespace VMMStateRecoveryAdmin
         {
             var parameters = new List<SqlParameter>() { 
                 new SqlParameter("@OriginalVMInstanceId", this.ID)};
-            VMMStateRecoveryEnvironment.SqlContext.ExcecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Backup.RemoveFromBackupTable, parameters);
+            VMMStateRecoveryEnvironment.SqlContext.ExecuteNonQuery(CommandType.StoredProcedure, StoredProcedures.Backup.RemoveFromBackupTable, parameters);
         }
         #endregion
 
