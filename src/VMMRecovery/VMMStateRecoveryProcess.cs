@@ -37,7 +37,7 @@ namespace VMMStateRecoveryAdmin
 
         #region Fields
 
-        private Timer UpdateVMTimmer;
+        private Timer UpdateVMTimer;
         private RecoveryObject RecoveryObject = null;
         private TimerCallback timerDelegate = null;
         private AutoResetEvent reset = new AutoResetEvent(false);
@@ -45,7 +45,7 @@ namespace VMMStateRecoveryAdmin
         private MainWindow mainWindow = null;
         private double timeout = TimeSpan.FromMinutes(10).Ticks + DateTime.Now.Ticks;
 
-        private List<VirtualMachine> recoveryingVMs = new List<VirtualMachine>();
+        private List<VirtualMachine> recoveringVMs = new List<VirtualMachine>();
         protected bool IsVMRefreshedIn = false;
         #endregion
 
@@ -154,14 +154,14 @@ namespace VMMStateRecoveryAdmin
             service.RemoveFromDatabase();
 
             timerDelegate = new TimerCallback(VerifyServiceVMRefreshCallBack);
-            UpdateVMTimmer = new Timer(timerDelegate, reset, (int)TimeSpan.FromSeconds(10).TotalMilliseconds, (int)TimeSpan.FromSeconds(10).TotalMilliseconds);
+            UpdateVMTimer = new Timer(timerDelegate, reset, (int)TimeSpan.FromSeconds(10).TotalMilliseconds, (int)TimeSpan.FromSeconds(10).TotalMilliseconds);
             Logger.LogMessage("Waiting for VM(s) to be refreshed in");
             while (!IsVMRefreshedIn)
             {
                 if (DateTime.Now.Ticks > timeout) { break; }
             }
 
-            UpdateVMTimmer.Dispose();
+            UpdateVMTimer.Dispose();
             if (IsVMRefreshedIn)
             {
                 Logger.LogMessage(ServiceStep3);
@@ -192,14 +192,14 @@ namespace VMMStateRecoveryAdmin
 
             Logger.LogMessage(VirtualMachineStep2);
             timerDelegate = new TimerCallback(VerifyVMRefreshCallBack);
-            UpdateVMTimmer = new Timer(timerDelegate, reset, (int)TimeSpan.FromSeconds(10).TotalMilliseconds, (int)TimeSpan.FromSeconds(10).TotalMilliseconds);
+            UpdateVMTimer = new Timer(timerDelegate, reset, (int)TimeSpan.FromSeconds(10).TotalMilliseconds, (int)TimeSpan.FromSeconds(10).TotalMilliseconds);
             Logger.LogMessage("Waiting for VM to be refreshed in.");
             while (!IsVMRefreshedIn)
             {
                 if (DateTime.Now.Ticks > timeout) { break; }
             }
 
-            UpdateVMTimmer.Dispose();
+            UpdateVMTimer.Dispose();
             if (IsVMRefreshedIn)
             {
                 Logger.LogMessage(VirtualMachineStep3);
@@ -209,7 +209,7 @@ namespace VMMStateRecoveryAdmin
             }
             else
             {
-                recoveryingVMs.Add(VM);
+                recoveringVMs.Add(VM);
                 mainWindow.Dispatcher.BeginInvoke(
                   new Action(
                       () =>
@@ -225,7 +225,7 @@ namespace VMMStateRecoveryAdmin
         private void LaunchRecoveryDialog()
         {
             bool success = true;
-            foreach (var vm in recoveryingVMs)
+            foreach (var vm in recoveringVMs)
             {
                 Logger.LogMessage(string.Format("Cannot reassociate VM [{0}]. Launching manual recovery dialog.", vm.Name));
                 var dialog = new ManualRecoveryDialog(vm);
@@ -286,21 +286,21 @@ namespace VMMStateRecoveryAdmin
         {
             Hashtable vmObjectsFromDB = GetVMObjectsFromDB(StoredProcedures.VM.GetVMInstances, new List<SqlParameter>());
             var outPut = new System.Text.StringBuilder("Waiting for VM(s) to be refreshed in");
-            var VMRecoveryingObjectList = new List<VirtualMachine>();
+            var VMRecoveringObjectList = new List<VirtualMachine>();
 
             var parameters = new List<SqlParameter>() { new SqlParameter("@ContainerObjectId", this.RecoveryObject.ID) };
             var VMObjectBackUpList = GetVMBackUpObjectsFromDB(StoredProcedures.Backup.GetBackupInstancesByContainerId, parameters);
-            VMRecoveryingObjectList.Clear();
+            VMRecoveringObjectList.Clear();
             foreach (VirtualMachine vm in VMObjectBackUpList)
             {
-                if (!vmObjectsFromDB.ContainsKey(vm.VMId.ToString().ToUpper())) { VMRecoveryingObjectList.Add(vm); }
+                if (!vmObjectsFromDB.ContainsKey(vm.VMId.ToString().ToUpper())) { VMRecoveringObjectList.Add(vm); }
                 else
                 {
                     vm.Reassociate();
                     vm.RemoveFromBackupTable();
                 }
             }
-            if (VMRecoveryingObjectList.Count == 0)
+            if (VMRecoveringObjectList.Count == 0)
             {
                 outPut = new System.Text.StringBuilder("All Virtual Machines have been refreshed in");
                 IsVMRefreshedIn = true;
@@ -309,7 +309,7 @@ namespace VMMStateRecoveryAdmin
             {
                 outPut = new System.Text.StringBuilder("Waiting for VM(s) to be refreshed in [");
                 var prependComma = true;
-                foreach (VirtualMachine vm in VMRecoveryingObjectList)
+                foreach (VirtualMachine vm in VMRecoveringObjectList)
                 {
                     if (prependComma)
                     {
@@ -325,7 +325,7 @@ namespace VMMStateRecoveryAdmin
             }
             lock (this)
             {
-                this.recoveryingVMs = VMRecoveryingObjectList;
+                this.recoveringVMs = VMRecoveringObjectList;
             }
             Logger.LogMessage(outPut.ToString());
         }
