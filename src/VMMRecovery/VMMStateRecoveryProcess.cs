@@ -308,13 +308,13 @@ namespace VMMStateRecoveryAdmin
             else
             {
                 outPut = new System.Text.StringBuilder("Waiting for VM(s) to be refreshed in [");
-                var prependComma = true;
+                var isFirstVM = true;
                 foreach (VirtualMachine vm in VMRecoveringObjectList)
                 {
-                    if (prependComma)
+                    if (isFirstVM)
                     {
                         outPut.Append(vm.Name);
-                        prependComma = false;
+                        isFirstVM = false;
                     }
                     else
                     {
