@@ -290,7 +290,6 @@ namespace VMMStateRecoveryAdmin
 
             var parameters = new List<SqlParameter>() { new SqlParameter("@ContainerObjectId", this.RecoveryObject.ID) };
             var VMObjectBackUpList = GetVMBackUpObjectsFromDB(StoredProcedures.Backup.GetBackupInstancesByContainerId, parameters);
-            VMRecoveringObjectList.Clear();
             foreach (VirtualMachine vm in VMObjectBackUpList)
             {
                 if (!vmObjectsFromDB.ContainsKey(vm.VMId.ToString().ToUpper())) { VMRecoveringObjectList.Add(vm); }
@@ -333,9 +332,7 @@ namespace VMMStateRecoveryAdmin
         private Hashtable GetVMObjectsFromDB(string procedureName, List<SqlParameter> parameters)
         {
             Hashtable vmInVMM = new Hashtable();
-            SqlDataReader reader = null;
-            Guid guidContainer = Guid.Empty;
-            reader = VMMStateRecoveryEnvironment.SqlContext.ExecuteReader(CommandType.StoredProcedure, procedureName, parameters);
+            var reader = VMMStateRecoveryEnvironment.SqlContext.ExecuteReader(CommandType.StoredProcedure, procedureName, parameters);
             if (reader != null)
             {
                 try
@@ -358,8 +355,7 @@ namespace VMMStateRecoveryAdmin
         private List<VirtualMachine> GetVMBackUpObjectsFromDB(string procedureName, List<SqlParameter> parameters)
         {
             List<VirtualMachine> vmRecoveringObjectList = new List<VirtualMachine>();
-            SqlDataReader reader = null;
-            reader = VMMStateRecoveryEnvironment.SqlContext.ExecuteReader(CommandType.StoredProcedure, procedureName, parameters);
+            var reader = VMMStateRecoveryEnvironment.SqlContext.ExecuteReader(CommandType.StoredProcedure, procedureName, parameters);
             if (reader != null)
             {
                 var crView = VMMStateRecoveryEnvironment.CurRecoveryView;

@@ -50,7 +50,7 @@ namespace VMMStateRecoveryAdmin
 
         private void dataGridCurrentObjects_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            btnRecover.IsEnabled = (dataGridCurrentObjects.SelectedIndex >= 0) ? true : false;
+            btnRecover.IsEnabled = dataGridCurrentObjects.SelectedIndex >= 0;
         }
 
         private void dataGridCurrentObjects_Initialized(object sender, EventArgs e)
