@@ -13,9 +13,6 @@ namespace VMMStateRecoveryAdmin
 
         public const string VMsInVMM = "SELECT b.Name, b.HintObjectId FROM tbl_VMMStateRecoveryTable b WHERE ContainerObjectId = @ContainerObjectId";
 
-        #endregion Fields
-
-        #region Fields
         private VirtualMachine OriginalRecoveryObject = null;
         #endregion
 
